@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace EtabsPlugin.App.Services
 {
@@ -107,5 +108,98 @@ namespace EtabsPlugin.App.Services
         [Newtonsoft.Json.JsonIgnore]
         public string TierTitle => (IsPro && !DeviceMismatch) ? "پلن حرفه‌ای"
             : (IsBasicPaid && !DeviceMismatch) ? "پلن پایه" : "پلن رایگان";
+    }
+
+    /// <summary>سرویسِ مجوز. نسخهٔ محلی و نسخهٔ سرور هیچ‌کدام به‌تنهایی مجوزی نمی‌دهند.</summary>
+    public interface ILicenseClient { }
+
+    /// <summary>گزارشِ مصرف.</summary>
+    public interface IUsageReporter { }
+
+    /// <summary>دستیارِ گفتگو.</summary>
+    public interface IAssistantClient { }
+
+    /// <summary>حالتِ آفلاین: مجوزی از جایی گرفته نمی‌شود.</summary>
+    public class LocalLicenseClient : ILicenseClient { }
+
+    /// <summary>حالتِ آفلاین: مصرف همین‌جا می‌ماند.</summary>
+    public class LocalUsageQueue : IUsageReporter { }
+
+    /// <summary>حالتِ آفلاین: دستیار در دسترس نیست.</summary>
+    public class OfflineAssistant : IAssistantClient { }
+
+    /// <summary>مجوز از سرورِ EpServer.</summary>
+    public class HttpLicenseClient : ILicenseClient { }
+
+    /// <summary>گزارشِ مصرف به سرورِ EpServer.</summary>
+    public class HttpUsageReporter : IUsageReporter { }
+
+    /// <summary>دستیار از سرورِ EpServer.</summary>
+    public class HttpAssistantClient : IAssistantClient { }
+
+    public class UsageTracker { }
+
+    /// <summary>Free comes first so that a licence with no tier set is never Fast.</summary>
+    public enum LicenseTier { Free, Fast }
+
+    public class PlanPrices { }
+
+    public class PaymentInfo { }
+
+    /// <summary>نشانیِ سرورِ برنامه؛ کلاینت‌های HTTP و سرورِ دلتا از همین می‌خوانند.</summary>
+    public static class EpServer
+    {
+        /// <summary>Null until Configure is called: the program then runs offline.</summary>
+        public static string BaseUrl { get; private set; }
+
+        public static void Configure(string baseUrl)
+        {
+            BaseUrl = (baseUrl ?? "").Trim().TrimEnd('/');
+        }
+    }
+
+    /// <summary>
+    /// دروازهٔ پلن: بهینه‌سازی فقط با مجوزِ پولی یا در دورهٔ آزمایشیِ تمام‌نشده.
+    /// </summary>
+    public static class PlanGate
+    {
+        public class Decision
+        {
+            public bool Allowed;
+            public string Message;
+        }
+
+        /// <summary>
+        /// Now in UTC, corrected by the server-minus-local clock offset recorded at the last sync
+        /// when both times are there.
+        /// </summary>
+        public static DateTime ServerNow(LicenseInfo lic)
+        {
+            var now = DateTime.UtcNow;
+            if (lic != null && lic.ServerUtcAtSync.HasValue && lic.LocalUtcAtSync.HasValue)
+                now += lic.ServerUtcAtSync.Value - lic.LocalUtcAtSync.Value;
+            return now;
+        }
+
+        public static Task<Decision> CheckOptimizeAsync(string siteId, string attemptId)
+        {
+            var lic = AppServices.CurrentLicense;
+            string refusal = null;
+            if (lic == null)
+                refusal = "برای بهینه‌سازی مجوزِ برنامه لازم است؛ برنامه را فعال کنید.";
+            else if (lic.Banned)
+                refusal = string.IsNullOrWhiteSpace(lic.BanMessage) ? "این مجوز مسدود شده است." : lic.BanMessage;
+            else if (!lic.IsPaid)
+            {
+                // A trial ends at TrialEndsUtc, else TrialDays after its start.
+                var end = lic.TrialEndsUtc ?? lic.TrialStartUtc?.AddDays(lic.TrialDays);
+                if (!lic.TrialMode)
+                    refusal = "بهینه‌سازی در " + lic.TierTitle + " نیست؛ برای آن پلنِ پایه یا حرفه‌ای لازم است.";
+                else if (!end.HasValue || end.Value <= ServerNow(lic))
+                    refusal = "دورهٔ آزمایشی به پایان رسیده است؛ برای بهینه‌سازی پلنِ پایه یا حرفه‌ای لازم است.";
+            }
+            AppLog.Write("optimize gate: site " + siteId + ", attempt " + attemptId + (refusal == null ? ", allowed" : ", refused"));
+            return Task.FromResult(new Decision { Allowed = refusal == null, Message = refusal });
+        }
     }
 }

@@ -20,7 +20,8 @@ namespace EtabsPlugin.App.Services
             {
                 // Registration runs on every start. Moving the executable therefore rewrites the
                 // command and icon on the next run.
-                var exe = Assembly.GetEntryAssembly().Location;
+                // A host with no entry assembly (a test runner) still names this program.
+                var exe = (Assembly.GetEntryAssembly() ?? typeof(FileAssociation).Assembly).Location;
                 // %1 is quoted so that paths with spaces reach the program as one argument.
                 var open = "\"" + exe + "\" \"%1\"";
                 var icon = "\"" + exe + "\",0";

@@ -523,7 +523,7 @@ namespace EtabsPlugin.App.Views
             col.Children.Add(Ui.H2("🎓 فایل‌های نمونه و راهنما (برای یادگیری و بررسی الگو پیش از شروع)"));
             col.Children.Add(Ui.Muted("پیش از شروع روی پروژهٔ واقعی، می‌توانید فایل نمونهٔ اتوکد (برای دیدن نحوهٔ لایه‌بندی S-) و مدل نمونهٔ ایتبس را دانلود کنید یا مستقیم با آن‌ها تمرین کنید:", 13));
             col.Children.Add(Ui.Buttons(
-                Ui.Outline("⬇ دانلود نقشهٔ نمونهٔ اتوکد (.dwg)", () => SampleDownloads.Drawing(_shell)),
+                Ui.Outline("⬇ دانلود نقشهٔ نمونهٔ اتوکد (.dxf)", () => SampleDownloads.Drawing(_shell)),
                 Ui.Outline("⬇ دانلود مدل نمونهٔ ایتبس (.EDB)", () => SampleDownloads.SampleModel(_shell)),
                 Ui.Outline("⬇ دانلود قالب ایتبس", () => SampleDownloads.Template(_shell))));
             col.Children.Add(Ui.Buttons(

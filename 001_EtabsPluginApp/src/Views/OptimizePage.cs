@@ -392,6 +392,7 @@ namespace EtabsPlugin.App.Views
             _kpiHost.Content = null;
             _verdict.Content = null;
             SetTrackCode(jobId);
+            PluginRunner.CancelRequested = false;
             SetBusy(true);
             // A resume skips preparing and sending: steps 1–2 show as done, step 3 is active, and
             // progress starts at 60.
