@@ -140,6 +140,11 @@ row,1
         Assert.Contains("combo,DE,LoadCase,EQX,1.3", s);
         // both preference tables, the second through its "Rho" field
         Assert.Equal(2, s.Count(l => l == "row,1.3"));
+
+        // a pattern table without an eccentricity field: the spectrum case still gets its eccentricity
+        File.AppendAllText(edb, "table,Load Pattern Definitions - Auto Seismic - User Coefficient,Name,C,K\nrow,EQX,0.1,1\n");
+        Assert.Equal(0, DeltaExport.Main(new[] { edb, B("e"), "--seismic", Path.Combine(dir, "s.csv"), "--no-fifty", "--no-wall25" }));
+        Assert.Contains("rsecc,SpecX,0.06", Saved("e"));
     }
 
     [Fact]

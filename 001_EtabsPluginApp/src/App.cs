@@ -18,7 +18,7 @@ namespace EtabsPlugin.App
             var file = AppInstance.FileArgument(args);
             if (!AppInstance.TryBecomePrimary())
             {
-                // An empty message only brings the first window forward.
+                // SendToPrimary takes no null; the first window ignores an empty message.
                 AppInstance.SendToPrimary(file ?? "");
                 return;
             }

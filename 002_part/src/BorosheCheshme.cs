@@ -45,7 +45,7 @@ public class OptimizationResult
 }
 
 /// <summary>
-/// کنترلِ برش چشمه: همهٔ بارها برای خروجی، تحلیل و طراحیِ بتن، جدولِ Joint Envelope، اتصال‌های بیش از حد،
+/// کنترلِ برش چشمه: تحلیل و طراحیِ بتن، همهٔ بارها برای خروجی، جدولِ Joint Envelope، اتصال‌های بیش از حد،
 /// کنار گذاشتنِ ستون‌های داخلِ دیوارِ برشی و ارتقای یک پله‌ای بقیه؛ سپس دوباره تحلیل، طراحی و خواندن تا
 /// وقتی ستونی ارتقا یافته و اتصالی هنوز رد است (حداکثر Rounds دور).
 /// </summary>
@@ -67,7 +67,6 @@ public static class BorosheCheshme
             string model = sap.GetModelFilename(true);
             string csv = Path.Combine(string.IsNullOrEmpty(model) ? Path.GetTempPath() : Path.GetDirectoryName(model),
                                       Path.GetFileNameWithoutExtension(model ?? "") + "_JointEnvelope.csv");
-            if (!LoadCaseSelection.SelectAllForOutput(ctx, sap)) state.Report.Line("⚠ همهٔ بارها برای خروجی انتخاب نشد");
             Dictionary<string, string> inWall = InWallColumns.On(ctx) ? InWallColumns.Find(ctx, sap) : new Dictionary<string, string>();
             for (int round = 1; ; round++)
             {
@@ -76,6 +75,7 @@ public static class BorosheCheshme
                 int ret = sap.Analyze.RunAnalysis();
                 if (ret == 0) ret = sap.DesignConcrete.StartDesign();
                 if (ret != 0) throw new Exception("تحلیل یا طراحی انجام نشد — کد: " + ret);
+                if (!LoadCaseSelection.SelectAllForOutput(ctx, sap)) state.Report.Line("⚠ همهٔ بارها برای خروجی انتخاب نشد");
                 JointEnvelope.Export(ctx, sap, state, csv);
                 var failing = new List<ColumnInfo>();
                 foreach (string row in JointEnvelope.AnalyzeJSRatios(ctx, csv, settings.MajorRatioLimit, settings.MinorRatioLimit))

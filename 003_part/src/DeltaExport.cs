@@ -638,10 +638,6 @@ public static class DeltaExport
                         if (iecc < 0)
                         {
                             log.Add("no eccentricity field in " + UserCoefTable + ": " + string.Join("|", fields));
-                            // With no eccentricity column, the whole map is cleared. Later rows
-                            // then find no entry, and the response-spectrum eccentricity loop
-                            // below is skipped as well.
-                            ecc.Clear();
                         }
                         else
                         {

@@ -510,6 +510,9 @@ namespace EtabsPlugin.App.Views
             // will then rebuild instead of resending stale data.
             _cachedBundle = null;
             _retrySend.Visibility = Visibility.Collapsed;
+            // A finished run marks the optimization step of the project done.
+            try { _shell.Project?.MarkDone(ChainStep.All[2].Index); }
+            catch (Exception ex) { AppLog.Write("project: " + ex.Message); }
             // A null design folder becomes an empty string so Path.Combine does not throw. The
             // report button then appears only if the file actually exists.
             _report = Path.Combine(res.Design ?? "", "report.html");
