@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using EtabsPlugin.App.Services;
 
@@ -68,18 +67,9 @@ namespace ETABS.Core.Services
         public static string NewerModel(string edb, string etabsPath)
         {
             int installed = CsiInstall.MajorOf(etabsPath);
-            string head;
-            try
-            {
-                var buffer = new byte[64];
-                int real;
-                using (var fs = new FileStream(edb, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    real = fs.Read(buffer, 0, buffer.Length);
-                head = Encoding.ASCII.GetString(buffer, 0, real);
-            }
+            int version;
+            try { version = TemplateInspector.HeaderVersion(TemplateInspector.Head(edb)); }
             catch { return null; }
-            var m = Regex.Match(head, @"(?<![\d.])(\d{2})\.\d{1,2}(?![\d])");
-            int version = m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
             if (installed == 0 || version <= installed) return null;
             return "این مدل با ایتبس " + version + " ذخیره شده و ایتبسِ نصب‌شده روی این دستگاه (" + installed
                 + ") فایلِ نسخهٔ تازه‌تر را باز نمی‌کند. مدل را در ایتبس " + installed + " (یا قدیمی‌تر) بسازید و ذخیره کنید، یا ایتبس را به‌روز کنید.";

@@ -55,6 +55,27 @@ namespace EtabsPlugin.App.Services
 
         // ───────── فایلِ باز باید کافی باشد ─────────
 
+        /// <summary>The start of the file, where the program name and version stand.</summary>
+        internal static string Head(string edb)
+        {
+            // Only the first 64 bytes are read, which is enough for the signature and the
+            // version. A shorter file yields fewer bytes, and `real` bounds the decode.
+            var buffer = new byte[64];
+            int real;
+            using (var fs = new FileStream(edb, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                real = fs.Read(buffer, 0, buffer.Length);
+            return Encoding.ASCII.GetString(buffer, 0, real);
+        }
+
+        /// <summary>The major version in a header, 0 when it holds none.</summary>
+        internal static int HeaderVersion(string head)
+        {
+            // The version is two digits, a dot and one or two digits, with no digit or dot just
+            // before it and no digit after. For example, "ETABS 21.0.1" gives 21.
+            var version = Regex.Match(head, @"(?<![\d.])(\d{2})\.\d{1,2}(?![\d])");
+            return version.Success ? int.Parse(version.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+        }
+
         public static Report Inspect(string edb)
         {
             var report = new Report();
@@ -68,13 +89,7 @@ namespace EtabsPlugin.App.Services
             string head;
             try
             {
-                // Only the first 64 bytes are read, which is enough for the signature and the
-                // version. A shorter file yields fewer bytes, and `real` bounds the decode.
-                var buffer = new byte[64];
-                int real;
-                using (var fs = new FileStream(edb, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    real = fs.Read(buffer, 0, buffer.Length);
-                head = Encoding.ASCII.GetString(buffer, 0, real);
+                head = Head(edb);
             }
             catch (Exception exc)
             {
@@ -89,10 +104,7 @@ namespace EtabsPlugin.App.Services
                 return report;
             }
 
-            // The version is two digits, a dot and one or two digits, with no digit or dot just
-            // before it and no digit after. For example, "ETABS 21.0.1" gives 21.
-            var version = Regex.Match(head, @"(?<![\d.])(\d{2})\.\d{1,2}(?![\d])");
-            report.Version = version.Success ? int.Parse(version.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
+            report.Version = HeaderVersion(head);
 
             int installed = CodeProfile.Current.EtabsMajor;
             // A file saved by a newer major version than the installed one is rejected before
