@@ -270,5 +270,11 @@ public class AppServicesTests
         var text = EtabsErrorText.NewerModel(Model(dir, "ETABS 22.0.0", null), etabs);
         Assert.Contains("ایتبس 22", text);
         Assert.Contains("(21)", text);
+
+        // The ETABS program stand-in, set as the README sets it, reads as 21 from its file version.
+        new AppSettings { EtabsPath = DeltaVerifyTests.Stub("EtabsApp", "ETABS.exe") }.Save();
+        Assert.Equal(21, CodeProfile.Current.EtabsMajor);
+        Assert.True(TemplateInspector.Inspect(Model(dir, "ETABS 21.0.0", null)).Usable);
+        Assert.Contains("(21)", EtabsErrorText.NewerModel(Model(dir, "ETABS 23.0.0", null), EtabsPath.Resolve()));
     }
 }

@@ -136,8 +136,16 @@ public class AppViewsTests
         // The failing column moved a step up in the copy; the one inside a wall was left and named.
         Assert.Contains("frame,Story2-C5,14,23,C50X55,Column", File.ReadAllText(res.Copy));
         Assert.Contains(res.Report, l => l.StartsWith("✔"));
+        Assert.True(res.Passed);
         Assert.Contains(res.Report, l => l.Contains("C1 در Story2") && l.Contains("W1"));
         Assert.NotEmpty(log);
+
+        // A joint that no bigger section can carry fails the check.
+        File.WriteAllText(edb, before.Replace("value,Story1-C5,JointShearMajor,575", "value,Story1-C5,JointShearMajor,5000"));
+        res = PluginRunner.RunJointShear(edb, Path.Combine(dir, "c1"), null, log.Add);
+        Assert.Null(res.Error);
+        Assert.False(res.Passed);
+        Assert.Contains(res.Report, l => l.StartsWith("✖"));
 
         // Without ETABS nothing runs.
         Data(new AppSettings { EtabsPath = Path.Combine(dir, "none.exe") });

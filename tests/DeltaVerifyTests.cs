@@ -38,7 +38,7 @@ public class DeltaVerifyTests : IDisposable
     }
 
     /// <summary>a stand-in's exe, built beside this test assembly's configuration</summary>
-    static string Stub(string project, string exe)
+    internal static string Stub(string project, string exe)
     {
         var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
         var root = bin;
@@ -167,6 +167,11 @@ public class DeltaVerifyTests : IDisposable
         await Assert.ThrowsAsync<OperationCanceledException>(() => DeltaServerClient.WaitAsync(id, null, () => true, 1));
         await DeltaServerClient.WaitAsync(id, null, () => false, 1);
         Assert.Equal(id, (await DeltaServerClient.PendingAsync(AppServices.CurrentLicense.InstallId)).Single().Id);
+        // a stop while the resumed design is applied is a stop, and the job stays for another try
+        var stop = Run();
+        stop.Phase += i => { if (i == 3) PluginRunner.CancelRequested = true; };
+        Assert.True((await stop.ResumeJobAsync(id, model, null, "optimize")).Cancelled);
+        PluginRunner.CancelRequested = false;
         var resumed = await Run().ResumeJobAsync(id, model, null, "optimize");
         Assert.Null(resumed.Reason);
         Assert.True(File.Exists(resumed.FinalModel));
@@ -206,12 +211,16 @@ public class DeltaVerifyTests : IDisposable
     public async Task FailuresAndStopAreReported()
     {
         var model = Model();
-        var phases = new List<int>();
-        var run = Run(phases);
-        run.Phase += i => { if (i == 3) PluginRunner.CancelRequested = true; };
-        var res = await run.RunAsync(model, null);
-        Assert.True(res.Cancelled);
-        Assert.Equal("متوقف شد", res.Reason);
+        // a stop in the first export (1), the first design (2) or the applied design (3)
+        foreach (var at in new[] { 1, 2, 3 })
+        {
+            PluginRunner.CancelRequested = false;
+            var run = Run();
+            run.Phase += i => { if (i == at) PluginRunner.CancelRequested = true; };
+            var res = await run.RunAsync(model, null);
+            Assert.True(res.Cancelled, "stop at phase " + at);
+            Assert.Equal("متوقف شد", res.Reason);
+        }
 
         PluginRunner.CancelRequested = false;
         new AppSettings { DeltaDesignPath = Path.Combine(_dir, "none.exe") }.Save();

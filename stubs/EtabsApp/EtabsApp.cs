@@ -3,6 +3,9 @@
 using System;
 using System.IO;
 
+// The major version of the ETABS it stands in for, which CsiInstall.MajorOf reads from the file version.
+[assembly: System.Reflection.AssemblyFileVersion("21.0.0")]
+
 public static class EtabsApp
 {
     public static int Main(string[] args)

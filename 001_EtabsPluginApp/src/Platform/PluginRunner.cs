@@ -51,6 +51,7 @@ namespace ETABS.Desktop.Platform
                 var state = BorosheCheshme.Run(new ControlContext(answers, log), sap, new BorosheCheshmeSettings());
                 if (sap.File.Save(res.Copy) != 0) res.Error = "کپیِ کنترل‌شدهٔ مدل ذخیره نشد.";
                 res.Report = state.Report.Lines.ToArray();
+                res.Passed = state.Passed;
             }
             catch (Exception e) { res.Error = "کنترل ناتمام ماند: " + e.Message; }
             finally
@@ -61,11 +62,12 @@ namespace ETABS.Desktop.Platform
         }
     }
 
-    /// <summary>نتیجهٔ یک اجرا: کپیِ کنترل‌شده، سطرهای گزارش، یا خطا.</summary>
+    /// <summary>نتیجهٔ یک اجرا: کپیِ کنترل‌شده، سطرهای گزارش و قبولی، یا خطا.</summary>
     public class PluginRunResult
     {
         public string Copy;
         public string[] Report = new string[0];
+        public bool Passed;
         public string Error;
     }
 }

@@ -104,6 +104,7 @@ namespace EtabsPlugin.App.Services
             {
                 var b = await _c.ExportAsync(model, form, prior: null, apply: false,
                     label: "bundle", fulldump: false, sdRows: null);
+                if (b.Cancelled) return Stopped(res);
                 if (!b.Ok) return Fail(b);
                 bundleDir = b.Dir;
             }
@@ -112,6 +113,7 @@ namespace EtabsPlugin.App.Services
 
             // ٢. طرحِ بهینه
             var design = await DesignStepAsync(bundleDir, prior: null, name: "design1");
+            if (design.Cancelled) return Stopped(res);
             if (!design.Ok) return Fail(design);
             res.Design = design.Dir;
 
@@ -442,6 +444,7 @@ namespace EtabsPlugin.App.Services
                 prior: chPath, apply: false,
                 label: "apply-resumed", fulldump: true,
                 sdRows: File.Exists(sd) ? sd : null);
+            if (verify.Cancelled) return Stopped(res);
             if (!verify.Ok) return Fail(verify);
             res.Verify = verify.Dir;
             res.Rounds = 1;

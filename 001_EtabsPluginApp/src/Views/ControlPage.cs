@@ -91,7 +91,7 @@ namespace EtabsPlugin.App.Views
             if (!_single && project != null)
                 buttons.Children.Add(Ui.Primary("ادامه ←", () => _shell.ShowRunning(project.NextIndex)));
             col.Children.Add(buttons);
-            _result.Content = Ui.Card(col, Theme.OkSoft, Theme.Hex("#A8D5B5"));
+            _result.Content = Ui.Card(col, res.Passed ? Theme.OkSoft : Theme.WarnSoft, res.Passed ? Theme.Hex("#A8D5B5") : Theme.Hex("#EAD9A6"));
         }
     }
 }
