@@ -75,7 +75,8 @@ row,1
     [Fact]
     public void ExportWritesTheWholeBundle()
     {
-        string edb = Make();
+        // point 4 has a coupled spring: only its diagonal (U1U1, U2U2, … R3R3) is written
+        string edb = Make("springc,4,1000,1,2000,2,3,3000,4,5,6,4000,7,8,9,10,5000,11,12,13,14,15,6000\n");
         File.WriteAllText(Path.ChangeExtension(edb, ".$et"), "companion");
         Assert.Equal(0, DeltaExport.Main(new[] { edb, B(), "--no-fifty", "--no-wall25" }));
         foreach (var f in new[] { "model/model.EDB", "model/model.$et", "export.log", "manifest.json", "tables/_index-model.txt", "tables/_index-piers.txt",
@@ -84,6 +85,7 @@ row,1
             Assert.True(File.Exists(B(f)), f);
         Assert.Equal(new[] { "0.6", "0.3" }, File.ReadAllLines(B("results", "periods.csv")));
         Assert.Contains("3,0,0,50000,0,0,0,No", File.ReadAllLines(B("tables", "Joint_Springs_API.csv")));
+        Assert.Contains("4,1000,2000,3000,4000,5000,6000,Yes", File.ReadAllLines(B("tables", "Joint_Springs_API.csv")));
         Assert.Contains("\"cases\": [\"Dead\", \"EQX\", \"SpecX\"]", File.ReadAllText(B("manifest.json")));
         Assert.Contains("\"databaseUnits\": \"N_mm_C\"", File.ReadAllText(B("manifest.json")));
         Assert.Contains("solver,0,0,0,0,0,Dead", Saved());

@@ -125,6 +125,12 @@ public class DeltaVerifyTests : IDisposable
         Assert.Contains(_said, s => s.StartsWith("سرور:"));
         Assert.Empty(DeltaPendingStore.Load());
         Assert.Empty(await DeltaServerClient.PendingAsync(AppServices.CurrentLicense.InstallId));
+
+        // a rerun on the cached bundle, where a redesign left its prior.csv, designs afresh from the model
+        File.WriteAllText(Path.Combine(res.Bundle, "prior.csv"), "frame,B1,0.9,0.9\n");
+        var again = Run();
+        again.CachedBundle = res.Bundle;
+        Assert.Contains("frame,B1,0.3,0.5", File.ReadAllLines(Path.Combine((await again.RunAsync(Model(), null)).Design, "changes.csv")));
     }
 
     [Fact]

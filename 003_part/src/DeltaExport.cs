@@ -750,10 +750,10 @@ public static class DeltaExport
             {
                 double[] txae = null; if (sap.PointObj.GetSpringCoupled(nm, ref txae) != 0 || txae == null) continue;
                 if (txae.All(x => x == 0)) continue;
-                // The coupled spring is the 21-term upper triangle of the 6×6 matrix stored row by
-                // row. Indices 0, 6, 11, 15, 18 and 20 are its diagonal, so the off-diagonal terms
+                // The coupled spring is the 21-term upper triangle of the 6×6 matrix stored column
+                // by column. Indices 0, 2, 5, 9, 14 and 20 are its diagonal, so the off-diagonal terms
                 // are not written.
-                k = new[] { txae[0], txae[6], txae[11], txae[15], txae[18], txae[20] };
+                k = new[] { txae[0], txae[2], txae[5], txae[9], txae[14], txae[20] };
             }
             else
             {

@@ -139,14 +139,14 @@ namespace ETABSv1
             return 0;
         }
 
-        /// <summary>21 terms of the upper triangle row by row; term (i, j) is in force·length^(rotations − 1)</summary>
+        /// <summary>21 terms of the upper triangle column by column (U1U1, U1U2, U2U2, U1U3, …); term (i, j) is in force·length^(rotations − 1)</summary>
         public int GetSpringCoupled(string name, ref double[] k)
         {
             var p = Find(M.Points, name);
             if (p == null || p.Coupled == null) return 1;
             var r = new List<double>();
-            for (int i = 0, n = 0; i < 6; i++)
-                for (int j = i; j < 6; j++, n++) r.Add(Out(p.Coupled[n], 1, (i < 3 ? 0 : 1) + (j < 3 ? 0 : 1) - 1));
+            for (int j = 0, n = 0; j < 6; j++)
+                for (int i = 0; i <= j; i++, n++) r.Add(Out(p.Coupled[n], 1, (i < 3 ? 0 : 1) + (j < 3 ? 0 : 1) - 1));
             k = r.ToArray();
             return 0;
         }

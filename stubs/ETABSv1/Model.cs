@@ -8,7 +8,7 @@
 //   material,<name>,<fc kN/m2>
 //   point,<name>,<x>,<y>,<z>
 //   spring,<point>,<u1>,<u2>,<u3>,<r1>,<r2>,<r3>              uncoupled spring (kN/m, kN.m/rad)
-//   springc,<point>,<21 terms>                                 coupled spring: upper triangle of the 6x6 matrix row by row
+//   springc,<point>,<21 terms>                                 coupled spring: upper triangle of the 6x6 matrix column by column (U1U1, U1U2, U2U2, U1U3, …)
 //   framesec,<name>,<material>,<depth t3>,<width t2>           rectangular concrete frame section
 //   secmod,<section>,<8 modifiers>
 //   colrebar,<section>,<long. material>,<tie material>,<pattern>,<confinement>,<cover>,<circular bars>,<bars along 3>,

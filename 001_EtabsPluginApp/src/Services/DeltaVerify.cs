@@ -266,9 +266,10 @@ namespace EtabsPlugin.App.Services
 
             var zip = Path.Combine(_work, name + "-send.zip");
             // The previous design goes into the bundle itself as prior.csv, overwriting any older
-            // one, so it travels in the upload.
+            // one, so it travels in the upload; a step without one removes an older one.
             if (!string.IsNullOrWhiteSpace(prior) && File.Exists(prior))
                 File.Copy(prior, Path.Combine(bundle, "prior.csv"), true);
+            else File.Delete(Path.Combine(bundle, "prior.csv"));
             DeltaServerClient.ZipForUpload(bundle, zip);
 
             var lic = AppServices.CurrentLicense;
@@ -563,6 +564,7 @@ namespace EtabsPlugin.App.Services
                 // A null process leaves the PID at 0, so CloseEtabs will not wait for it; the
                 // method still reports success.
                 _etabsPid = p != null ? p.Id : 0;
+                p?.Dispose();
                 return true;
             }
             catch { return false; }
@@ -579,9 +581,9 @@ namespace EtabsPlugin.App.Services
             {
                 // GetProcessById throws once no process has this id, which is taken to mean the
                 // user closed ETABS.
-                try { etabsProc = Process.GetProcessById(_etabsPid); }
+                try { etabsProc?.Dispose(); etabsProc = Process.GetProcessById(_etabsPid); }
                 catch { _etabsPid = 0; return; }      // کاربر بست
-                if (etabsProc.HasExited) { _etabsPid = 0; return; }
+                if (etabsProc.HasExited) { etabsProc.Dispose(); _etabsPid = 0; return; }
                 System.Threading.Thread.Sleep(1500);
             }
             _say("دلتا: ایتبس بسته نشد؛ همان نسخه\u200Cای که برنامه باز کرده "
@@ -589,6 +591,7 @@ namespace EtabsPlugin.App.Services
             // Only the process started by OpenEtabs is killed. Errors are ignored and the PID is
             // cleared either way.
             try { etabsProc.Kill(); } catch { }
+            etabsProc.Dispose();
             _etabsPid = 0;
         }
 
