@@ -6,7 +6,7 @@ using Etabs.Sdk;
 using ETABSv1;
 using Xunit;
 
-/// <summary>The joint-shear check «برش چشمه» (002_part) and its helpers on small stand-in models made here.</summary>
+/// <summary>The joint-shear check «برش چشمه» (Controls) and its helpers on small stand-in models made here.</summary>
 public class ControlsTests
 {
     // two stories of 3 m, concrete C30 (30 MPa); C40 and C50 are designed column sections

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-/// <summary>The bundle exporter (003_part) run through DeltaExport.Main on small stand-in models made here.</summary>
+/// <summary>The bundle exporter run through DeltaExport.Main on small stand-in models made here.</summary>
 public class DeltaExportTests : IDisposable
 {
     // one story: four columns, four beams at z 3, a wall on y 0 (pier P1) and an RW wall on x 0
