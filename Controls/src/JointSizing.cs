@@ -67,7 +67,7 @@ public static class JointSizing
                 // Each ratio is normalised by its limit, with a floor of 1e-6 against division by
                 // zero. For example, major 1.2 / 1.0 and minor 0.5 / 0.8 give max(1.2, 0.625) =
                 // 1.2.
-                double cur_ratio = Math.Max(col.JsMajorRatio / Math.Max(0.000001, settings.MajorRatioLimit),
+                double curRatio = Math.Max(col.JsMajorRatio / Math.Max(0.000001, settings.MajorRatioLimit),
                                             col.JsMinorRatio / Math.Max(0.000001, settings.MinorRatioLimit));
                 // Candidates share the Designed flag, are more than 1 unit larger in area, do not
                 // shrink, and support the column above. Non-designed sections also need at least
@@ -109,9 +109,9 @@ public static class JointSizing
                     result.UpgradedColumns++;
                     // This is only a log estimate that scales the ratio by area. For example, 1.5
                     // × 160000 / 250000 = 0.96.
-                    double roughRatio = cur_ratio * cur.Ag / next.Ag; // تخمینِ نسبت از نسبتِ مساحتِ مقاطع
+                    double roughRatio = curRatio * cur.Ag / next.Ag; // تخمینِ نسبت از نسبتِ مساحتِ مقاطع
                     string step = "↗ پله: " + col.Label + "/" + col.Story + " " + cur.Name + " → " + next.Name +
-                                  " (JS " + cur_ratio.ToString("0.00") + " ← ≈ " + roughRatio.ToString("0.00") + ")";
+                                  " (JS " + curRatio.ToString("0.00") + " ← ≈ " + roughRatio.ToString("0.00") + ")";
                     ctx.Log(step);
                     state.Report.Line("    " + step);
                     // Cascade failures are counted, but the upgrade just assigned above is kept.

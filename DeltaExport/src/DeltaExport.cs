@@ -51,31 +51,31 @@ public static class DeltaExport
         int area0 = _wallAreas;
         // Any sub-run flag on the command line means this already is a sub-run, and no further
         // bundles are spawned.
-        bool sone = args.Any(x => x == "--fifty" || x == "--wall25" || x == "--wall25-pack");
+        bool subRun = args.Any(x => x == "--fifty" || x == "--wall25" || x == "--wall25-pack");
         // Builds a sub-run's arguments. The bundle becomes a subfolder named after the flag, e.g.
         // "--fifty" gives <bundle>/fifty. Design and the no-bundle switches are dropped; every
         // other option is passed on.
-        Func<string, string[]> ownFlags = flag => { var a = new List<string> { args[0], Path.Combine(Path.GetFullPath(args[1]), flag.TrimStart('-')), flag };
+        Func<string, string[]> subRunArgs = flag => { var a = new List<string> { args[0], Path.Combine(Path.GetFullPath(args[1]), flag.TrimStart('-')), flag };
                                 foreach (var x in args.Skip(2)) if (x != "--design" && x != "--no-wall25" && x != "--no-fifty") a.Add(x);
                                 return a.ToArray(); };
         // the 50 % wall bundle applies where the pack values name a dual system with walls
-        string pv25 = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), "_pack_values.json");
+        string pv50 = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), "_pack_values.json");
         // Matches LateralSystem, LateralSystemX and LateralSystemY. Both marker words must be in
         // the same value.
-        bool has25 = Regex.Matches(File.Exists(pv25) ? File.ReadAllText(pv25) : "", "\"LateralSystem[XY]?\"\\s*:\\s*\"([^\"]*)\"")
+        bool dualWalls = Regex.Matches(File.Exists(pv50) ? File.ReadAllText(pv50) : "", "\"LateralSystem[XY]?\"\\s*:\\s*\"([^\"]*)\"")
             .Cast<Match>().Any(m => m.Groups[1].Value.Contains("دوگانه") && m.Groups[1].Value.Contains("دیوار"));
         // a missing _pack_values.json must not skip --fifty
-        if (!File.Exists(pv25)) has25 = true;
+        if (!File.Exists(pv50)) dualWalls = true;
 
         // This branch is taken when the pack values file exists and no LateralSystem entry holds
-        // both marker words, unless DELTA_FIX50_DUAL is "0". A missing file sets has25, so the 50
+        // both marker words, unless DELTA_FIX50_DUAL is "0". A missing file sets dualWalls, so the 50
         // % bundle still runs.
-        if (rc == 0 && area0 > 0 && args.Length >= 2 && !sone && !args.Contains("--no-fifty") && !has25
+        if (rc == 0 && area0 > 0 && args.Length >= 2 && !subRun && !args.Contains("--no-fifty") && !dualWalls
             && Environment.GetEnvironmentVariable("DELTA_FIX50_DUAL") != "0")
         { Console.WriteLine("shear walls, but no dual direction in the form: the 50 % wall control does not apply (no 50 % bundle)"); }
-        else if (rc == 0 && area0 > 0 && args.Length >= 2 && !sone && !args.Contains("--no-fifty"))
+        else if (rc == 0 && area0 > 0 && args.Length >= 2 && !subRun && !args.Contains("--no-fifty"))
         {
-            var aF = ownFlags("--fifty");
+            var aF = subRunArgs("--fifty");
             Console.WriteLine("shear walls: the 50 % wall bundle → " + aF[1]);
             rc = Run(aF);
         }
@@ -84,7 +84,7 @@ public static class DeltaExport
         _wallAreas = area0;
 
         // dual system with walls: the frame-only bundle for the 25 % check
-        if (rc25 == 0 && area0 > 0 && args.Length >= 2 && !sone && !args.Contains("--no-wall25"))
+        if (rc25 == 0 && area0 > 0 && args.Length >= 2 && !subRun && !args.Contains("--no-wall25"))
         {
             string pv = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), "_pack_values.json");
             // Unlike the test above, only LateralSystemX or LateralSystemY count here, and the
@@ -93,7 +93,7 @@ public static class DeltaExport
             if (Regex.Matches(File.Exists(pv) ? File.ReadAllText(pv) : "", "\"LateralSystem[XY]\"\\s*:\\s*\"([^\"]*)\"")
                        .Cast<Match>().Any(m => m.Groups[1].Value.Contains("دوگانه")))
             {
-                var aW = ownFlags("--wall25");
+                var aW = subRunArgs("--wall25");
                 Console.WriteLine("dual system with shear walls: the frame-only bundle for the 25 % check → " + aW[1]);
                 int rcw = Run(aW);
                 // A 50 % failure stays in rc unless the 25 % run also fails, in which case its
@@ -300,7 +300,7 @@ public static class DeltaExport
     {
         // The key is the source section plus every field after the frame name. Frames with the
         // same source and the same dimensions and overrides share one new section.
-        int nthis = 0; var made = new Dictionary<string, string>();   // base-section+new dims → new unique name
+        int applied = 0; var made = new Dictionary<string, string>();   // base-section+new dims → new unique name
         foreach (var raw in File.ReadAllLines(csv))
         {
             string line = raw.Trim(); if (line.Length == 0 || line.StartsWith("#")) continue;
@@ -317,13 +317,13 @@ public static class DeltaExport
                 double[] mods = null;
                 if (sap.PropArea.GetModifiers(f[2], ref mods) == 0 && mods != null) sap.PropArea.SetModifiers(f[1], ref mods);
                 Say("  wall section " + f[1] + " = " + f[2] + " at " + f[3] + " m (get " + gr + ", set " + sr + ")");
-                if (sr == 0) nthis++;
+                if (sr == 0) applied++;
             }
             else if (f[0] == "area")
             {
                 int r = sap.AreaObj.SetProperty(f[1], f[2], ETABSv1.eItemType.Objects);
                 Say("  area " + f[1] + " -> " + f[2] + " ret " + r);
-                if (r == 0) nthis++;
+                if (r == 0) applied++;
             }
             else if (f[0] == "release")
             {
@@ -334,7 +334,7 @@ public static class DeltaExport
                 pi[4] = pi[5] = pj[4] = pj[5] = true;
                 int r = sap.FrameObj.SetReleases(f[1], ref pi, ref pj, ref si, ref sj, ETABSv1.eItemType.Objects);
                 Say("  release " + f[1] + " ret " + r);
-                if (r == 0) nthis++;
+                if (r == 0) applied++;
             }
             else if (f[0] == "areamod")
             {
@@ -346,7 +346,7 @@ public static class DeltaExport
                 for (int i = 0; i < 8; i++) mods[i] *= k;
                 int r = sap.AreaObj.SetModifiers(f[1], ref mods, ETABSv1.eItemType.Objects);
                 Say("  areamod " + f[1] + " × " + f[2] + " ret " + r);
-                if (r == 0) nthis++;
+                if (r == 0) applied++;
             }
             else if (f[0] == "jmod")      // frame torsion modifier (modifier index 3)
             {
@@ -355,7 +355,7 @@ public static class DeltaExport
                 mods[3] = double.Parse(f[2], CI);
                 int r = sap.FrameObj.SetModifiers(f[1], ref mods, ETABSv1.eItemType.Objects);
                 Say("  jmod " + f[1] + " -> " + f[2] + " ret " + r);
-                if (r == 0) nthis++;
+                if (r == 0) applied++;
             }
             else if (f[0] == "frame")
             {
@@ -402,10 +402,10 @@ public static class DeltaExport
                 }
                 int r = sap.FrameObj.SetSection(f[1], usec, ETABSv1.eItemType.Objects, 0, 0);
                 Say("  frame " + f[1] + " " + sec + " -> " + usec + " ret " + r);
-                if (r == 0) nthis++;
+                if (r == 0) applied++;
             }
         }
-        return nthis;
+        return applied;
     }
 
     // a beam counts as inside a wall when it runs within 5° of the wall's longest plan chord, both ends lie within 0.15 m of
@@ -748,12 +748,12 @@ public static class DeltaExport
             bool coup = false; sap.PointObj.IsSpringCoupled(nm, ref coup);
             if (coup)
             {
-                double[] txae = null; if (sap.PointObj.GetSpringCoupled(nm, ref txae) != 0 || txae == null) continue;
-                if (txae.All(x => x == 0)) continue;
+                double[] terms = null; if (sap.PointObj.GetSpringCoupled(nm, ref terms) != 0 || terms == null) continue;
+                if (terms.All(x => x == 0)) continue;
                 // The coupled spring is the 21-term upper triangle of the 6×6 matrix stored column
                 // by column. Indices 0, 2, 5, 9, 14 and 20 are its diagonal, so the off-diagonal terms
                 // are not written.
-                k = new[] { txae[0], txae[2], txae[5], txae[9], txae[14], txae[20] };
+                k = new[] { terms[0], terms[2], terms[5], terms[9], terms[14], terms[20] };
             }
             else
             {

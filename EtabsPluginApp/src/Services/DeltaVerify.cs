@@ -155,10 +155,10 @@ namespace EtabsPlugin.App.Services
                 Raise(3); // در حال تحلیلِ طرحِ پیشنهادی در ایتبس
 
                 // This is read from the current design folder, which changes after each redesign.
-                var seismic0 = Path.Combine(design.Dir, "seismic.csv");
+                var seismic = Path.Combine(design.Dir, "seismic.csv");
                 var verify = await _c.ExportAsync(model, form, prior: prior, apply: true,
                     label: "verify" + round, fulldump: true,
-                    sdRows: File.Exists(seismic0) ? seismic0 : null);
+                    sdRows: File.Exists(seismic) ? seismic : null);
                 if (verify.Cancelled) return Stopped(res);
                 if (!verify.Ok) return Fail(verify);
                 res.Verify = verify.Dir;
@@ -214,11 +214,11 @@ namespace EtabsPlugin.App.Services
                 Raise(5); // مقایسهٔ پیش‌بینی با خواسته‌های ایتبس
                 // A failed verdict step is only reported; DeltaVerdict.Read still runs on whatever
                 // the verify folder holds.
-                var canon = await VerdictStepAsync(res.Verify, design.Dir);
-                if (canon.Cancelled) return Stopped(res);
-                if (!canon.Ok)
+                var verdictStep = await VerdictStepAsync(res.Verify, design.Dir);
+                if (verdictStep.Cancelled) return Stopped(res);
+                if (!verdictStep.Ok)
                 {
-                    _say("دلتا: حکمِ ایتبس ساخته نشد (اطلاعاتی): " + canon.Reason);
+                    _say("دلتا: حکمِ ایتبس ساخته نشد (اطلاعاتی): " + verdictStep.Reason);
                 }
 
                 res.Verdict = DeltaVerdict.Read(res.Verify, design.Dir);
@@ -285,7 +285,7 @@ namespace EtabsPlugin.App.Services
                     lic == null ? null : lic.LicenseKey,
                     DeviceId.Value,
                     null,
-                    System.IO.Path.GetFileName(_currentModel ?? ""),
+                    Path.GetFileName(_currentModel ?? ""),
                     SteelPriceKg, ConcretePriceM3);
             }
             catch (Exception ex)
