@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using EtabsPlugin.App.Services;
 
 namespace EtabsPlugin.App.Views
 {
@@ -29,10 +30,10 @@ namespace EtabsPlugin.App.Views
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
             // Until an English rule set has been signed off, the Canadian code mode changes nothing:
             // say so plainly instead of letting the user poke at controls that do not work.
-            if (EtabsPlugin.App.Services.CodeProfile.Current.IsCanada && !EtabsPlugin.App.Services.CodeProfile.ControlsReady)
+            if (CodeProfile.Current.IsCanada && !CodeProfile.ControlsReady)
                 _col.Children.Add(Ui.Note("Canadian checks are not ready yet.\n\nThis mode (English · Canada) keeps its settings, projects and runs separate from the Iranian mode. The NBC / CSA checks will appear here as soon as they are installed.\n\nTo work with the Iranian codes, choose “فارسی · ایران” from the language button at the top of the window.", Theme.Warn, Theme.WarnSoft));
 
-            var unfinished = EtabsPlugin.App.Services.ProjectState.LatestUnfinished();
+            var unfinished = ProjectState.LatestUnfinished();
             // The resume card goes in first, so it sits above the page heading.
             if (unfinished != null) _col.Children.Add(ResumeCard(unfinished));
 
@@ -181,7 +182,7 @@ namespace EtabsPlugin.App.Views
         }
 
         /// <summary>Dashed brush for the drop area.</summary>
-        private static System.Windows.Media.Brush DashBrush()
+        private static Brush DashBrush()
         {
             var pen = new Pen(Theme.B(Theme.Line), 1);
             // One 6×6 filled square and one transparent square sit in a 12×12 tile. Only a quarter
@@ -264,7 +265,7 @@ namespace EtabsPlugin.App.Views
             };
             // The continuation runs off the UI thread. BeginInvoke moves it back onto the
             // dispatcher before it touches host.
-            EtabsPlugin.App.Services.DrawingCheckRunner.RunAsync(file).ContinueWith(t =>
+            DrawingCheckRunner.RunAsync(file).ContinueWith(t =>
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
                     if (id != _checkId) return;   // a newer drawing was picked meanwhile
@@ -503,7 +504,7 @@ namespace EtabsPlugin.App.Views
                 return "این فایل مدلِ ایتبس نیست" + (head.StartsWith("SAFE", StringComparison.OrdinalIgnoreCase) ? " (فایلِ SAFE است)." : ".") +
                        " یک فایلِ \u200E.EDB\u200E ِ ذخیره‌شده با ایتبس را انتخاب کنید.";
             // A model saved by a NEWER ETABS than this install: say THAT, with the reason —
-            // the generic "نمی‌توان باز کرد" left users stuck (#463). Skipped when a .$et or
+            // the generic "نمی‌توان باز کرد" left users stuck. Skipped when a .$et or
             // .e2k sits beside the model.
             var version = ETABS.Core.Services.EtabsErrorText.NewerModel(edb, ETABS.Core.Services.CsiInstall.ResolveEtabs().Path);
             // A null result from NewerModel means no version problem. A version message is also
@@ -541,7 +542,7 @@ namespace EtabsPlugin.App.Views
             try
             {
                 // Only the SHIPPED file counts as the sample (never "any .EDB in Samples").
-                var shipped = Path.Combine(EtabsPlugin.App.Services.AppPaths.Samples, "etabsplugin-sample-model.EDB");
+                var shipped = Path.Combine(AppPaths.Samples, "etabsplugin-sample-model.EDB");
                 // The exact shipped file name is required, so any other .EDB in the samples folder
                 // is never picked up.
                 if (!File.Exists(shipped)) { Ui.Say(_shell, "مدل نمونهٔ ایتبس در پوشهٔ برنامه پیدا نشد."); return; }
@@ -559,7 +560,7 @@ namespace EtabsPlugin.App.Views
         /// <summary>Copy a bundled file to a stable folder in the user's documents, unless it is already there.</summary>
         private string CopyToDocuments(string source, string name)
         {
-            var dir = Path.Combine(EtabsPlugin.App.Services.AppPaths.UserDocuments, "Samples");
+            var dir = Path.Combine(AppPaths.UserDocuments, "Samples");
             Directory.CreateDirectory(dir);
             var dest = Path.Combine(dir, name);
             // An existing copy is never overwritten, so edits the user made to it are kept. It
@@ -573,8 +574,8 @@ namespace EtabsPlugin.App.Views
         {
             // The PDF guide is tried first. The other guide is tried only if the PDF is missing or
             // will not open, and the message appears only when both fail.
-            if (File.Exists(EtabsPlugin.App.Services.AppPaths.LayerGuidePdf) && Ui.Open(EtabsPlugin.App.Services.AppPaths.LayerGuidePdf)) return;
-            if (!Ui.Open(EtabsPlugin.App.Services.AppPaths.LayerGuide)) Ui.Say(_shell, "راهنما پیدا نشد.");
+            if (File.Exists(AppPaths.LayerGuidePdf) && Ui.Open(AppPaths.LayerGuidePdf)) return;
+            if (!Ui.Open(AppPaths.LayerGuide)) Ui.Say(_shell, "راهنما پیدا نشد.");
         }
 
         private void UseSample()
@@ -582,7 +583,7 @@ namespace EtabsPlugin.App.Views
             try
             {
                 // A stable, writable copy — never the Program Files folder (which can be read-only).
-                var dest = CopyToDocuments(EtabsPlugin.App.Services.AppPaths.SampleDrawing, "etabsplugin-sample.dxf");
+                var dest = CopyToDocuments(AppPaths.SampleDrawing, "etabsplugin-sample.dxf");
                 // The copy is chosen with sample set, which later names the project "Sample".
                 Choose(dest, true);
             }
@@ -594,7 +595,7 @@ namespace EtabsPlugin.App.Views
             try
             {
                 // Copy the template somewhere the user can always use it, then open (or reveal) that.
-                var dest = CopyToDocuments(EtabsPlugin.App.Services.AppPaths.LayerTemplate, "etabsplugin-layers.dxf");
+                var dest = CopyToDocuments(AppPaths.LayerTemplate, "etabsplugin-layers.dxf");
                 // If the file cannot be opened, its location is shown instead.
                 if (!Ui.Open(dest)) Ui.Reveal(dest);
             }
@@ -616,20 +617,20 @@ namespace EtabsPlugin.App.Views
             { p.Drawing = _drawing; p.IsSample = _sample; }
             else if (p == null || p.Done.Count > 0
                 || !string.Equals(p.Drawing, _drawing, StringComparison.OrdinalIgnoreCase))
-                _shell.Project = EtabsPlugin.App.Services.ProjectState.Create(name, _drawing, _sample);
+                _shell.Project = ProjectState.Create(name, _drawing, _sample);
             _shell.ShowSettings();
         }
 
-        private UIElement ResumeCard(EtabsPlugin.App.Services.ProjectState p)
+        private UIElement ResumeCard(ProjectState p)
         {
             // The step index is clamped to the last step for display only. For example, with 6
             // steps a NextIndex of 6 shows step 5. ShowRunning below still receives the raw
             // NextIndex.
-            var step = EtabsPlugin.App.Services.ChainStep.All[Math.Min(p.NextIndex, EtabsPlugin.App.Services.ChainStep.All.Length - 1)];
+            var step = ChainStep.All[Math.Min(p.NextIndex, ChainStep.All.Length - 1)];
             var col = new StackPanel();
             col.Children.Add(Ui.H2("پروژهٔ نیمه‌تمام: " + p.Name));
             var doneShort = p.Done.Count > 0
-                ? "«" + string.Join("»، «", p.Done.OrderBy(d => d.Index).Select(d => EtabsPlugin.App.Services.ChainStep.All[d.Index].Short)) + "» به پایان رسیده است. "
+                ? "«" + string.Join("»، «", p.Done.OrderBy(d => d.Index).Select(d => ChainStep.All[d.Index].Short)) + "» به پایان رسیده است. "
                 : "";
             col.Children.Add(Ui.Muted(doneShort + "اجرا از «" + step.Title + "» ادامه می‌یابد؛ مراحل انجام‌شده تکرار نمی‌شوند.", 13.5));
             col.Children.Add(Ui.Buttons(

@@ -16,7 +16,7 @@ namespace EtabsPlugin.App.Views
     /// choice between "Automatic package repair + Optimize" (the recommended default) and
     /// "Own Model Optimization" (lighter guarantee, lower price), plus concrete/steel price
     /// inputs.</summary>
-    public class OptimizePage : System.Windows.Controls.ScrollViewer
+    public class OptimizePage : ScrollViewer
     {
         private readonly ShellWindow _shell;
         private readonly string _model;
@@ -26,32 +26,32 @@ namespace EtabsPlugin.App.Views
         private bool _isDom;   // false = full package repair + optimize, true = own model only
 
         // --- Mode picker ---
-        private readonly System.Windows.Controls.Border _cardPack;
-        private readonly System.Windows.Controls.Border _cardDom;
-        private readonly System.Windows.Controls.Button _btnPickPack;
-        private readonly System.Windows.Controls.Button _btnPickDom;
+        private readonly Border _cardPack;
+        private readonly Border _cardDom;
+        private readonly Button _btnPickPack;
+        private readonly Button _btnPickDom;
 
         // --- Price inputs ---
-        private readonly System.Windows.Controls.TextBox _tbConc = new System.Windows.Controls.TextBox
+        private readonly TextBox _tbConc = new TextBox
         {
-            Text = "5000000", Width = 140, FontSize = 13.5, Padding = new System.Windows.Thickness(8, 5, 8, 5),
-            FlowDirection = System.Windows.FlowDirection.LeftToRight,
+            Text = "5000000", Width = 140, FontSize = 13.5, Padding = new Thickness(8, 5, 8, 5),
+            FlowDirection = FlowDirection.LeftToRight,
         };
-        private readonly System.Windows.Controls.TextBox _tbSteel = new System.Windows.Controls.TextBox
+        private readonly TextBox _tbSteel = new TextBox
         {
-            Text = "105000", Width = 140, FontSize = 13.5, Padding = new System.Windows.Thickness(8, 5, 8, 5),
-            FlowDirection = System.Windows.FlowDirection.LeftToRight,
+            Text = "105000", Width = 140, FontSize = 13.5, Padding = new Thickness(8, 5, 8, 5),
+            FlowDirection = FlowDirection.LeftToRight,
         };
 
         // --- Flowchart: 5 steps ---
-        private readonly System.Windows.Controls.ContentControl _pendingBanner = new System.Windows.Controls.ContentControl();
-        private readonly Border[] _stepDots = new Border[5];
-        private readonly TextBlock[] _stepNums = new TextBlock[5];
-        private readonly TextBlock[] _stepLabels = new TextBlock[5];
+        private readonly ContentControl _pendingBanner = new ContentControl();
+        private readonly Border[] _stepDots = new Border[StepTitles.Length];
+        private readonly TextBlock[] _stepNums = new TextBlock[StepTitles.Length];
+        private readonly TextBlock[] _stepLabels = new TextBlock[StepTitles.Length];
         private readonly ProgressBar _progress = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Height = 8, Margin = new Thickness(0, 6, 0, 12) };
         private readonly TextBlock _status = new TextBlock { Text = "آمادهٔ شروع", FontWeight = FontWeights.SemiBold, FontSize = 14, TextWrapping = TextWrapping.Wrap };
         private readonly TextBlock _subStatus = Ui.Muted("روش بهینه\u200Cسازی و قیمت مصالح را بررسی کرده و روی «شروع بهینه\u200Cسازی» کلیک کنید.", 12.8);
-        private readonly TextBlock _trackText = new TextBlock { FontSize = 12, FontFamily = new FontFamily("Consolas"), FlowDirection = System.Windows.FlowDirection.LeftToRight };
+        private readonly TextBlock _trackText = new TextBlock { FontSize = 12, FontFamily = new FontFamily("Consolas"), FlowDirection = FlowDirection.LeftToRight };
         private readonly Border _trackPill;
         private readonly StackPanel _events = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
         private readonly ContentControl _kpiHost = new ContentControl();
@@ -181,7 +181,7 @@ namespace EtabsPlugin.App.Views
             "گزارش نهایی",
         };
 
-        private static Border BuildModeCard(string title, string badgeText, System.Windows.Media.Color badgeFg, System.Windows.Media.Color badgeBg, string desc)
+        private static Border BuildModeCard(string title, string badgeText, Color badgeFg, Color badgeBg, string desc)
         {
             var stack = new StackPanel();
             var head = new DockPanel { Margin = new Thickness(0, 0, 0, 5) };
@@ -203,7 +203,7 @@ namespace EtabsPlugin.App.Views
         {
             var b = new Button
             {
-                Content = card, Style = (Style)System.Windows.Application.Current.FindResource("LinkButtonStyle"),
+                Content = card, Style = (Style)Application.Current.FindResource("LinkButtonStyle"),
                 HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch,
             };
             b.Click += (_, __) => click();
@@ -224,7 +224,7 @@ namespace EtabsPlugin.App.Views
         {
             var grid = new Grid { Margin = new Thickness(0, 0, 0, 8) };
             // Five columns, matching the five-entry step arrays and StepTitles.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < StepTitles.Length; i++)
             {
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 var cell = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
@@ -251,13 +251,13 @@ namespace EtabsPlugin.App.Views
         /// </summary>
         private void PaintStepper(int doneCount, int activeIndex, bool isError)
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < StepTitles.Length; i++)
             {
                 int stepNum = i + 1;
                 if (stepNum <= doneCount)
                 {
                     _stepDots[i].Background = Theme.B(Theme.Ok);
-                    _stepNums[i].Foreground = System.Windows.Media.Brushes.White;
+                    _stepNums[i].Foreground = Brushes.White;
                     _stepNums[i].Text = "✓";
                     _stepLabels[i].Foreground = Theme.B(Theme.Ok);
                     _stepLabels[i].FontWeight = FontWeights.SemiBold;
@@ -265,7 +265,7 @@ namespace EtabsPlugin.App.Views
                 else if (stepNum == activeIndex)
                 {
                     _stepDots[i].Background = Theme.B(isError ? Theme.Hex("#B3261E") : Theme.Pri);
-                    _stepNums[i].Foreground = System.Windows.Media.Brushes.White;
+                    _stepNums[i].Foreground = Brushes.White;
                     _stepNums[i].Text = isError ? "!" : ChainRunner.Num(stepNum);
                     _stepLabels[i].Foreground = Theme.B(isError ? Theme.Hex("#B3261E") : Theme.Pri);
                     _stepLabels[i].FontWeight = FontWeights.Bold;
@@ -668,7 +668,7 @@ namespace EtabsPlugin.App.Views
                 t.IndexOf("C:\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 t.IndexOf("بسته آماده است:", StringComparison.OrdinalIgnoreCase) >= 0) return;
             // Both prefixes are five characters long, so the same cut removes either one.
-            string msg = t.StartsWith("سرور:") ? t.Substring(5).Trim() : t.Substring(5).Trim();
+            string msg = t.Substring(5).Trim();
             if (msg.Length == 0) return;
             if (t.StartsWith("سرور:"))
             {

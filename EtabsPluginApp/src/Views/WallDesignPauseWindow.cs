@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using EtabsPlugin.App.Services;
 
 namespace EtabsPlugin.App.Views
 {
@@ -44,10 +45,10 @@ namespace EtabsPlugin.App.Views
             FlowDirection = FlowDirection.RightToLeft;
             var col = new StackPanel { Margin = new Thickness(22, 18, 22, 16) };
             col.Children.Add(Ui.H2("ایتبس روی کپیِ مدل (" + req.Model + ") باز شد"));
-            col.Children.Add(Ui.Muted((req.Piers > 0 ? "مدل " + EtabsPlugin.App.Services.ChainRunner.Num(req.Piers) + " دیوار دارد. " : "")
+            col.Children.Add(Ui.Muted((req.Piers > 0 ? "مدل " + ChainRunner.Num(req.Piers) + " دیوار دارد. " : "")
                 + "در همان پنجرهٔ ایتبس طراحیِ دیوارهای برشی را اجرا کنید (Design ← Shear Wall Design ← Start Design)"
                 + (req.SaveAndClose ? "، سپس مدل را ذخیره کنید (Ctrl+S) و ایتبس را ببندید" : "")
-                + "؛ بعد «اتمام طراحی دیوار» را بزنید." + (req.Attempt > 1 ? " (تلاشِ " + EtabsPlugin.App.Services.ChainRunner.Num(req.Attempt) + ")" : ""), 13.5));
+                + "؛ بعد «اتمام طراحی دیوار» را بزنید." + (req.Attempt > 1 ? " (تلاشِ " + ChainRunner.Num(req.Attempt) + ")" : ""), 13.5));
             col.Children.Add(Ui.Muted(req.ModelPath, 11.5));
             col.Children.Add(Ui.Buttons(
                 Ui.Primary("اتمام طراحی دیوار", () => { _answer = "done"; Close(); }),
