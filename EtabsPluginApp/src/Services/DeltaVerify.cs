@@ -5,6 +5,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
 using System.Windows;
+using ETABS.Core.Services;
+using ETABS.Desktop.Platform;
 
 namespace EtabsPlugin.App.Services
 {
@@ -313,7 +315,7 @@ namespace EtabsPlugin.App.Services
                 // OperationCanceledException and becomes a cancelled step.
                 st = await DeltaServerClient.WaitAsync(
                     id, _say,
-                    () => ETABS.Desktop.Platform.PluginRunner.CancelRequested,
+                    () => PluginRunner.CancelRequested,
                     timeoutMinutes: 90);
             }
             catch (OperationCanceledException)
@@ -410,7 +412,7 @@ namespace EtabsPlugin.App.Services
             try
             {
                 st = await DeltaServerClient.WaitAsync(jobId, _say,
-                    () => ETABS.Desktop.Platform.PluginRunner.CancelRequested,
+                    () => PluginRunner.CancelRequested,
                     timeoutMinutes: 90);
             }
             catch (OperationCanceledException) { return Stopped(res); }
@@ -530,7 +532,7 @@ namespace EtabsPlugin.App.Services
             {
                 st = await DeltaServerClient.WaitAsync(
                     id, _say,
-                    () => ETABS.Desktop.Platform.PluginRunner.CancelRequested,
+                    () => PluginRunner.CancelRequested,
                     timeoutMinutes: 90);
             }
             catch (OperationCanceledException) { return new DeltaStepResult { Cancelled = true, Reason = "متوقف شد" }; }
@@ -558,7 +560,7 @@ namespace EtabsPlugin.App.Services
             try
             {
                 if (string.IsNullOrWhiteSpace(model) || !File.Exists(model)) return false;
-                var etabs = ETABS.Core.Services.EtabsPath.Resolve();
+                var etabs = EtabsPath.Resolve();
                 if (string.IsNullOrWhiteSpace(etabs) || !File.Exists(etabs)) return false;
                 var p = Process.Start(etabs, "\"" + model + "\"");
                 // A null process leaves the PID at 0, so CloseEtabs will not wait for it; the

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using ETABS.Core.Services;
 using EtabsPlugin.App.Services;
 
 namespace EtabsPlugin.App.Views
@@ -506,7 +507,7 @@ namespace EtabsPlugin.App.Views
             // A model saved by a NEWER ETABS than this install: say THAT, with the reason —
             // the generic "نمی‌توان باز کرد" left users stuck. Skipped when a .$et or
             // .e2k sits beside the model.
-            var version = ETABS.Core.Services.EtabsErrorText.NewerModel(edb, ETABS.Core.Services.CsiInstall.ResolveEtabs().Path);
+            var version = EtabsErrorText.NewerModel(edb, CsiInstall.ResolveEtabs().Path);
             // A null result from NewerModel means no version problem. A version message is also
             // dropped when a .$et or .e2k file with the same base name sits beside the model.
             if (version != null && !File.Exists(Path.ChangeExtension(edb, ".$et")) && !File.Exists(Path.ChangeExtension(edb, ".e2k")))
