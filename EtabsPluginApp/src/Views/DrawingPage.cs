@@ -185,7 +185,6 @@ namespace EtabsPlugin.App.Views
         /// <summary>Dashed brush for the drop area.</summary>
         private static Brush DashBrush()
         {
-            var pen = new Pen(Theme.B(Theme.Line), 1);
             // One 6×6 filled square and one transparent square sit in a 12×12 tile. Only a quarter
             // of each tile is painted, which is what makes the border look dashed.
             var db = new DrawingBrush(new DrawingGroup
